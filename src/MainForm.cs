@@ -718,12 +718,12 @@ public sealed class MainForm : Form
             // wParam 1 keeps the cue banner visible while the box has focus. If the handle does
             // not exist yet, the message is sent once the handle is created, because the native
             // control would otherwise drop it.
-            SendMessage(textBox.Handle, EM_SETCUEBANNER, showWhenFocused ? new nint(1) : nint.Zero, text);
+            SendMessage(textBox.Handle, EM_SETCUEBANNER, showWhenFocused ? 1 : 0, text);
         }
         else
         {
             textBox.HandleCreated += (_, _) =>
-                SendMessage(textBox.Handle, EM_SETCUEBANNER, showWhenFocused ? new nint(1) : nint.Zero, text);
+                SendMessage(textBox.Handle, EM_SETCUEBANNER, showWhenFocused ? 1 : 0, text);
         }
     }
 
@@ -1623,11 +1623,12 @@ public sealed class MainForm : Form
                 requestId = envelope.requestId,
                 ok = true,
                 printJobId = request.printJobId,
-                success = result.Success,
-                code = result.Code,
-                status = result.Status,
-                responseText = result.ResponseText,
-                selectedPrinter = result.SelectedPrinter
+                success = result.success,
+                code = result.code,
+                status = result.status,
+                responseText = result.raw,
+                selectedPrinter = GetSelectedPrinter(),
+                payload = result
             });
         }
         catch (Exception ex)
@@ -1679,7 +1680,7 @@ public sealed class MainForm : Form
                 type = "brimedor.native.result",
                 requestId = envelope.requestId,
                 ok = true,
-                result
+                payload = result
             });
         }
         catch (Exception ex)

@@ -413,10 +413,10 @@ public sealed class EposPrintService
     {
         var normalized = bluetoothTarget
             .Trim()
-            .Replace(":", string.Empty, StringComparison.Ordinal)
-            .Replace("-", string.Empty, StringComparison.Ordinal)
-            .Replace(".", string.Empty, StringComparison.Ordinal)
-            .Replace(" ", string.Empty, StringComparison.Ordinal);
+            .Replace(":", string.Empty)
+            .Replace("-", string.Empty)
+            .Replace(".", string.Empty)
+            .Replace(" ", string.Empty);
 
         // After the separators are stripped, exactly 12 hex digits must remain, so
         // "AA:BB:CC:DD:EE:FF" becomes the 48-bit value 0xAABBCCDDEEFF.

@@ -74,8 +74,8 @@ public sealed class ScaleWebSocketServer : IDisposable
 
         try
         {
-            // Cancel runs before listener.Stop so the pending AcceptTcpClientAsync ends as a
-            // cancellation and the loop exits instead of retrying.
+            // Cancel runs before listener.Stop, so when the stop ends the pending
+            // AcceptTcpClientAsync the loop sees the cancelled token and exits instead of retrying.
             cts?.Cancel();
         }
         catch
@@ -137,7 +137,7 @@ public sealed class ScaleWebSocketServer : IDisposable
                     break;
                 }
 
-                client = await listener.AcceptTcpClientAsync(cancellationToken);
+                client = await listener.AcceptTcpClientAsync();
                 // Each client runs on its own task so a slow handshake never blocks further
                 // accepts.
                 _ = Task.Run(() => HandleClientAsync(client!, cancellationToken), cancellationToken);
