@@ -71,7 +71,7 @@ internal sealed class TillWindow : IDisposable
                 done.Set();
             }
         });
-        done.Wait();
+        Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "El hilo de la interfaz no respondió.");
         failure?.Throw();
     }
 
@@ -120,6 +120,17 @@ internal sealed class TillWindow : IDisposable
     {
         var before = Page.PostedWebMessages.Count;
         Page.PostMessageFromPage(source ?? WebView.Source!.ToString(), json);
+        PumpUntil(() => Page.PostedWebMessages.Count > before, 20000);
+        return Page.PostedWebMessages[before];
+    }
+
+    /// <summary>
+    /// The same, posted from an iframe of the till page.
+    /// </summary>
+    public string PostFromPageFrame(string json)
+    {
+        var before = Page.PostedWebMessages.Count;
+        Page.AddFrame().PostMessageFromPage(WebView.Source!.ToString(), json);
         PumpUntil(() => Page.PostedWebMessages.Count > before, 20000);
         return Page.PostedWebMessages[before];
     }
