@@ -4,7 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-dotnet build tests/TpvClient.Tests/TpvClient.Tests.csproj -nologo -v quiet
+dotnet build tests/TpvClient.Tests/TpvClient.Tests.csproj -nologo -v quiet -clp:NoSummary
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 
 export XDG_DATA_HOME=$(mktemp -d)
@@ -14,10 +14,14 @@ run=(mono "$runner" tests/TpvClient.Tests/bin/Debug/net48/TpvClient.Tests.dll -n
 
 status=0
 "${run[@]}" | tee "$XDG_DATA_HOME/xunit.out" || status=$?
-summary=$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$XDG_DATA_HOME/xunit.out" | tail -n 1)
+summary=$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+, Skipped: [0-9]+' "$XDG_DATA_HOME/xunit.out" | tail -n 1 || true)
+if [ -z "$summary" ]; then
+    echo "0 passed, 1 failed"
+    exit 1
+fi
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary")
 errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$summary")
 failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$summary")
 skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$summary")
 echo "$((total - failed - skipped - errors)) passed, $((failed + errors)) failed"
-[ -n "$summary" ] && [ "$status" -eq 0 ] && [ "$((failed + errors))" -eq 0 ]
+[ "$status" -eq 0 ] && [ "$((failed + errors))" -eq 0 ]

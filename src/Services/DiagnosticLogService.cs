@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace BrileVik.Windows.Services;
@@ -11,6 +12,9 @@ namespace BrileVik.Windows.Services;
 public static class DiagnosticLogService
 {
     private static readonly object SyncRoot = new();
+
+    // Accents and quotes stay readable in the file.
+    private static readonly JsonSerializerOptions JsonOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     public static string CurrentLogFile => Path.Combine(AppSettingsStore.AppDataFolder, $"tpv-{DateTime.UtcNow:yyyyMMdd}.log");
 
@@ -36,13 +40,13 @@ public static class DiagnosticLogService
             var line = new StringBuilder($"{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ss.fffZ} [{level}] [{area}] {message}");
             if (data is not null)
             {
-                line.Append(' ').Append(JsonSerializer.Serialize(data));
+                line.Append(' ').Append(JsonSerializer.Serialize(data, JsonOptions));
             }
 
             // The exception text is written as a JSON string, so its line breaks stay on this line.
             if (ex is not null)
             {
-                line.Append(' ').Append(JsonSerializer.Serialize(ex.ToString()));
+                line.Append(' ').Append(JsonSerializer.Serialize(ex.ToString(), JsonOptions));
             }
 
             lock (SyncRoot)
