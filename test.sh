@@ -5,7 +5,8 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 dotnet build tests/TpvClient.Tests/TpvClient.Tests.csproj -nologo -v quiet -clp:NoSummary
-runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
+runner="$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 
 export XDG_DATA_HOME=$(mktemp -d)
 export STANDIN_OUTPUT_DIR=$(mktemp -d)

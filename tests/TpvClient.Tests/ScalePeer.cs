@@ -61,6 +61,7 @@ internal sealed class ScalePeer : IDisposable
     {
         _socat.Kill();
         _socat.WaitForExit();
+        File.Delete(PortName);
     }
 }
 
