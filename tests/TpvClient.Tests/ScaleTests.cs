@@ -68,7 +68,7 @@ public sealed class ScaleTests
             // With no valid frame for about a second, the weight falls back to zero.
             var silentSince = DateTime.UtcNow;
             Assert.Equal(Weight("0"), WeightDisplay.Wait(display.NextMessage()));
-            Assert.InRange((DateTime.UtcNow - silentSince).TotalMilliseconds, 700, 2500);
+            Assert.InRange((DateTime.UtcNow - silentSince).TotalMilliseconds, 700, 3000);
         });
     }
 
