@@ -85,7 +85,7 @@ public sealed class OpenTillTests
             Assert.Contains("Mensaje ignorado de origen no TPV", File.ReadAllText(DiagnosticLogService.CurrentLogFile));
 
             // The same message from the till's origin, here from a frame, is answered.
-            var reply = JsonDocument.Parse(window.PostFromPageFrame(print)).RootElement;
+            var reply = JsonDocument.Parse(window.PostFromPage(print, fromFrame: true)).RootElement;
             Assert.Equal("r1", reply.GetProperty("requestId").GetString());
         });
     }

@@ -114,23 +114,22 @@ internal sealed class TillWindow : IDisposable
     }
 
     /// <summary>
-    /// Plays the till page posting a message, and returns the reply the host posts back to it.
+    /// Plays the till page, or an iframe of it, posting a message, and returns the reply the host
+    /// posts back to the page.
     /// </summary>
-    public string PostFromPage(string json, string? source = null)
+    public string PostFromPage(string json, bool fromFrame = false)
     {
         var before = Page.PostedWebMessages.Count;
-        Page.PostMessageFromPage(source ?? WebView.Source!.ToString(), json);
-        PumpUntil(() => Page.PostedWebMessages.Count > before, 20000);
-        return Page.PostedWebMessages[before];
-    }
+        var source = WebView.Source!.ToString();
+        if (fromFrame)
+        {
+            Page.AddFrame().PostMessageFromPage(source, json);
+        }
+        else
+        {
+            Page.PostMessageFromPage(source, json);
+        }
 
-    /// <summary>
-    /// The same, posted from an iframe of the till page.
-    /// </summary>
-    public string PostFromPageFrame(string json)
-    {
-        var before = Page.PostedWebMessages.Count;
-        Page.AddFrame().PostMessageFromPage(WebView.Source!.ToString(), json);
         PumpUntil(() => Page.PostedWebMessages.Count > before, 20000);
         return Page.PostedWebMessages[before];
     }
