@@ -1093,7 +1093,12 @@ public sealed class MainForm : Form
     private Task InitializeWebViewAsync()
     {
         // Caches the first call's task, so concurrent or repeated clicks share one initialization.
-        // If that task faults, the fault is kept and every later call rethrows it.
+        // A faulted task is dropped, so the next call tries the initialization again.
+        if (_initializeWebViewTask?.IsFaulted == true)
+        {
+            _initializeWebViewTask = null;
+        }
+
         _initializeWebViewTask ??= InitializeWebViewCoreAsync();
         return _initializeWebViewTask;
     }

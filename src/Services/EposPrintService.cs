@@ -338,6 +338,9 @@ public sealed class EposPrintService
         if (device is null)
             throw new InvalidOperationException($"No se encontró el dispositivo Bluetooth '{bluetoothTarget}' en Windows.");
 
+        // The device and its RFCOMM service hold native handles, released when the job ends.
+        using var deviceHandle = device;
+
         RfcommDeviceService? service = null;
         try
         {
@@ -371,6 +374,8 @@ public sealed class EposPrintService
 
         if (service is null)
             throw new InvalidOperationException($"El dispositivo Bluetooth '{bluetoothTarget}' no expone ningún servicio RFCOMM utilizable.");
+
+        using var serviceHandle = service;
 
         try
         {

@@ -76,9 +76,17 @@ public sealed class SerialScaleService : IDisposable
         };
 
         serialPort.DataReceived += SerialPort_DataReceived;
-        // Open happens outside the lock; if it throws, nothing has been published and IsRunning
-        // stays false.
-        serialPort.Open();
+        // Open happens outside the lock; if it throws, the port is disposed, nothing has been
+        // published and IsRunning stays false.
+        try
+        {
+            serialPort.Open();
+        }
+        catch
+        {
+            serialPort.Dispose();
+            throw;
+        }
 
         // Publicamos el puerto bajo lock para que Stop/Dispose puedan cerrarlo sin carreras.
         lock (_syncRoot)

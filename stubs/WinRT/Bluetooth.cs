@@ -10,7 +10,7 @@ public enum BluetoothCacheMode
     Uncached
 }
 
-public sealed class BluetoothDevice
+public sealed class BluetoothDevice : IDisposable
 {
     private readonly RfcommDeviceService _serialPortService;
 
@@ -33,5 +33,9 @@ public sealed class BluetoothDevice
     public Task<RfcommDeviceServicesResult> GetRfcommServicesAsync(BluetoothCacheMode cacheMode)
     {
         return Task.FromResult(new RfcommDeviceServicesResult(new[] { _serialPortService }));
+    }
+
+    public void Dispose()
+    {
     }
 }

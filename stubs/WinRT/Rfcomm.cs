@@ -12,7 +12,7 @@ public sealed class RfcommServiceId
     public static RfcommServiceId SerialPort { get; } = new();
 }
 
-public sealed class RfcommDeviceService
+public sealed class RfcommDeviceService : IDisposable
 {
     internal RfcommDeviceService(ulong bluetoothAddress)
     {
@@ -22,6 +22,10 @@ public sealed class RfcommDeviceService
     public HostName ConnectionHostName { get; }
 
     public string ConnectionServiceName { get; } = "{00001101-0000-1000-8000-00805F9B34FB}";
+
+    public void Dispose()
+    {
+    }
 }
 
 public sealed class RfcommDeviceServicesResult
