@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Linq;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;

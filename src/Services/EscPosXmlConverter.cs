@@ -589,8 +589,7 @@ internal static class EscPosXmlConverter
             .Replace('’', '\'')
             .Replace('‘', '\'')
             .Replace('“', '"')
-            .Replace('”', '"')
-            .Replace('€', '€');
+            .Replace('”', '"');
     }
 
     private static string? GetAttribute(XElement element, string name)

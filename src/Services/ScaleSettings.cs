@@ -1,7 +1,3 @@
-using System.IO.Ports;
-using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Web.WebView2.Core;
-
 namespace BrileVik.Windows.Services;
 
 public sealed class ScaleSettings
