@@ -225,7 +225,7 @@ public sealed class MainForm : Form
         _lblSubtitle.AutoEllipsis = false;
 
         _lblDisclaimer.Dock = DockStyle.Fill;
-        _lblDisclaimer.Text = "2026 - Todos los derechos reservados - Ver. 0.4.17";
+        _lblDisclaimer.Text = $"2026 - Todos los derechos reservados - Ver. {AppVersion}";
         _lblDisclaimer.ForeColor = Color.FromArgb(229, 246, 255);
         _lblDisclaimer.Font = new Font("Segoe UI", 8.25f, FontStyle.Regular, GraphicsUnit.Point);
         _lblDisclaimer.TextAlign = ContentAlignment.MiddleCenter;
@@ -247,9 +247,9 @@ public sealed class MainForm : Form
         ConfigureTextBox(_txtServer);
         ConfigureTextBox(_txtUser);
         ConfigureTextBox(_txtPassword);
-        ConfigurePrinterComboBox(_cmbPrinter);
-        ConfigurePrinterComboBox(_cmbScalePort);
-        ConfigurePrinterComboBox(_cmbScaleDataBits);
+        ConfigureComboBox(_cmbPrinter);
+        ConfigureComboBox(_cmbScalePort);
+        ConfigureComboBox(_cmbScaleDataBits);
         ConfigureCheckBox(_chkEnableScale, "Activar báscula por puerto serie");
         ConfigureCheckBox(_chkScaleTpv0TypeA, "Protocolo TPV0 TYPE A");
 
@@ -747,7 +747,7 @@ public sealed class MainForm : Form
         textBox.ForeColor = Color.FromArgb(23, 37, 54);
     }
 
-    private static void ConfigurePrinterComboBox(ComboBox comboBox)
+    private static void ConfigureComboBox(ComboBox comboBox)
     {
         comboBox.Dock = DockStyle.Fill;
         comboBox.DropDownStyle = ComboBoxStyle.DropDownList;
